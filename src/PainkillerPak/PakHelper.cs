@@ -9,6 +9,13 @@ namespace PainkillerPak
     {
         private static int[,] codeTable;
 
+        // zlib1.dll is zlib's name on Windows; elsewhere load the system's zlib
+        static PakHelper()
+        {
+            NativeLibrary.SetDllImportResolver(typeof(PakHelper).Assembly, (LibraryName, Assembly, SearchPath) =>
+                LibraryName == "zlib1.dll" && !OperatingSystem.IsWindows() ? NativeLibrary.Load("libz.so.1") : IntPtr.Zero);
+        }
+
         [DllImport("zlib1.dll", EntryPoint = "compress")]
         private static extern int ZLibCompress(IntPtr Destination, ref int DestinationLength,
             IntPtr Source, int SourceLength);

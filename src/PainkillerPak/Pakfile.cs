@@ -228,7 +228,7 @@ namespace PainkillerPak
                     pak.Resources[i].Size = readBuffer.Length;
                     if (pak.IsCompressed)
                     {
-                        readBuffer = PakHelper.CompressData(readBuffer, out pak.Resources[i].CompressedSize);
+                        readBuffer = PakHelper.CompressData(readBuffer, ref pak.Resources[i].CompressedSize);
                     }
                     else
                     {
