@@ -66,7 +66,7 @@ namespace PainkillerPak
                     continue;
                 segments.Add(segment);
             }
-            return String.Join(@"\", segments.ToArray());
+            return String.Join(System.IO.Path.DirectorySeparatorChar, segments.ToArray());
         }
 
         // Convert data to string using codeTable
