@@ -605,7 +605,7 @@ namespace PainkillerPak
             }
             for (int i = 0; i < ResourceFilenames.Length; i++)
             {
-                AddResource(ResourceFilenames[i], ResourceFilenames[i].Replace("\\", "/"), Index);
+                AddResource(ResourceFilenames[i], ResourceFilenames[i].Replace("\\", "/"), Index + i);
             }
         }
 
@@ -657,7 +657,7 @@ namespace PainkillerPak
             }
             for (int i = 0; i < ResourceFilenames.Length; i++)
             {
-                AddResource(ResourceFilenames[i], ResourceNames[i], Index);
+                AddResource(ResourceFilenames[i], ResourceNames[i], Index + i);
             }
         }
 
