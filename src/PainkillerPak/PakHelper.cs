@@ -16,13 +16,14 @@ namespace PainkillerPak
                 LibraryName == "zlib1.dll" && !OperatingSystem.IsWindows() ? NativeLibrary.Load("libz.so.1") : IntPtr.Zero);
         }
 
+        // zlib's lengths are C's unsigned long: 4 bytes on Windows, 8 on 64-bit Linux
         [DllImport("zlib1.dll", EntryPoint = "compress")]
-        private static extern int ZLibCompress(IntPtr Destination, ref int DestinationLength,
-            IntPtr Source, int SourceLength);
+        private static extern int ZLibCompress(IntPtr Destination, ref CULong DestinationLength,
+            IntPtr Source, CULong SourceLength);
 
         [DllImport("zlib1.dll", EntryPoint = "uncompress")]
-        private static extern int ZLibUncompress(IntPtr Destination, ref int DestinationLength,
-            IntPtr Source, int SourceLength);
+        private static extern int ZLibUncompress(IntPtr Destination, ref CULong DestinationLength,
+            IntPtr Source, CULong SourceLength);
 
         // Create special 16x16 "code" table
         internal static void CreateCodeTable()
@@ -122,11 +123,16 @@ namespace PainkillerPak
         internal static byte[] UncompressData(byte[] Data, int UncompressedSize)
         {
             byte[] buffer = new byte[UncompressedSize];
+            CULong length = new CULong((uint)UncompressedSize);
             GCHandle handle = GCHandle.Alloc(buffer, GCHandleType.Pinned);
             GCHandle handle2 = GCHandle.Alloc(Data, GCHandleType.Pinned);
             try
             {
-                ZLibUncompress(handle.AddrOfPinnedObject(), ref UncompressedSize, handle2.AddrOfPinnedObject(), Data.Length);
+                if (ZLibUncompress(handle.AddrOfPinnedObject(), ref length, handle2.AddrOfPinnedObject(), new CULong((uint)Data.Length)) != 0
+                    || length.Value != (uint)UncompressedSize)
+                {
+                    throw new PakException("Resource data is corrupt or its stored size is wrong");
+                }
             }
             finally
             {
@@ -142,17 +148,19 @@ namespace PainkillerPak
             byte[] result;
             int size = (int)Math.Ceiling(((double)Data.Length) * 1.01) + 12;
             byte[] buffer = new byte[size];
+            CULong length = new CULong((uint)size);
             GCHandle handle = GCHandle.Alloc(buffer, GCHandleType.Pinned);
             GCHandle handle2 = GCHandle.Alloc(Data, GCHandleType.Pinned);
             try
             {
-                ZLibCompress(handle.AddrOfPinnedObject(), ref size, handle2.AddrOfPinnedObject(), Data.Length);
+                ZLibCompress(handle.AddrOfPinnedObject(), ref length, handle2.AddrOfPinnedObject(), new CULong((uint)Data.Length));
             }
             finally
             {
                 handle2.Free();
                 handle.Free();
             }
+            size = (int)length.Value;
             result = new byte[size];
             Array.Copy(buffer, 0, result, 0, size);
             CompressedSize = size;

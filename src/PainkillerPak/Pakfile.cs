@@ -967,18 +967,18 @@ namespace PainkillerPak
             {
                 throw new PakException("ResouceIndex out of possible range", new ArgumentException());
             }
-            // If resource describes a directory then it is created.
+            // If resource describes a directory then it is created at the destination.
             string resource = pak.Resources[ResourceIndex].DecryptedName;
             if (resource.EndsWith("\\") || resource.EndsWith("/"))
             {
-                if (!Directory.Exists(resource))
+                if (!Directory.Exists(DestinationFile))
                 {
-                    Directory.CreateDirectory(resource);
+                    Directory.CreateDirectory(DestinationFile);
                 }
             }
-            if (pak.Resources[ResourceIndex].FromLocal)
+            else if (pak.Resources[ResourceIndex].FromLocal)
             {
-                string directory = Path.GetDirectoryName(DestinationFile);
+                string directory = Path.GetDirectoryName(Path.GetFullPath(DestinationFile));
                 if (!Directory.Exists(directory))
                 {
                     Directory.CreateDirectory(directory);
@@ -1007,7 +1007,7 @@ namespace PainkillerPak
                     {
                         readBuffer = PakHelper.UncompressData(readBuffer, pak.Resources[ResourceIndex].Size);
                     }
-                    string directory = Path.GetDirectoryName(DestinationFile);
+                    string directory = Path.GetDirectoryName(Path.GetFullPath(DestinationFile));
                     if (!Directory.Exists(directory))
                     {
                         Directory.CreateDirectory(directory);
@@ -1027,7 +1027,7 @@ namespace PainkillerPak
                 else
                 {
                     // write empty file
-                    string directory = Path.GetDirectoryName(DestinationFile);
+                    string directory = Path.GetDirectoryName(Path.GetFullPath(DestinationFile));
                     if (!Directory.Exists(directory))
                     {
                         Directory.CreateDirectory(directory);

@@ -145,7 +145,7 @@ namespace PainkillerPak.Tests
         }
 
         [Fact]
-        public void Extract_UnsavedEmptyAndFolderResources()
+        public void Extract_UnsavedEmptyAndFolderResourcesAndBareFileName()
         {
             Pakfile pak = SavedPak("a.txt");
             pak.AddResource(Local("new.txt", "unsaved"), "new.txt");
@@ -159,6 +159,13 @@ namespace PainkillerPak.Tests
             string folder = Path.Combine(dir, "folder");
             pak.ExtractResource("Data/", folder);
             Assert.False(File.Exists(folder));
+            pak.ExtractResources(new[] { 3 }, Path.Combine(dir, "tree"));
+            Assert.True(Directory.Exists(Path.Combine(dir, "tree", "Data")));
+
+            string bare = "pktest-" + Guid.NewGuid() + ".txt";
+            pak.ExtractResource("a.txt", bare);
+            Assert.Equal("a.txt", File.ReadAllText(bare));
+            File.Delete(bare);
         }
 
         [Fact]
@@ -231,6 +238,15 @@ namespace PainkillerPak.Tests
             Assert.Throws<PakException>(() => pak.DeleteResource(1));
             Assert.Throws<PakException>(() => pak.RenameResources(new[] { "a.txt" }, new string[0]));
             Assert.Throws<PakException>(() => pak.ExtractResources(new[] { 0 }, new string[0]));
+
+            // a corrupt pak: the stored size of "a.txt" (5 bytes) made smaller, then larger
+            byte[] bytes = File.ReadAllBytes(pak.Filename);
+            foreach (byte size in new byte[] { 2, 50 })
+            {
+                bytes[BitConverter.ToInt32(bytes, 1) + 17] = size;
+                File.WriteAllBytes(pak.Filename, bytes);
+                Assert.Throws<PakException>(() => Reopen(pak).ExtractResource(0, file));
+            }
         }
     }
 }
