@@ -124,11 +124,11 @@ namespace PainkillerPak
         {
             byte[] buffer = new byte[UncompressedSize];
             CULong length = new CULong((uint)UncompressedSize);
-            GCHandle handle = GCHandle.Alloc(buffer, GCHandleType.Pinned);
-            GCHandle handle2 = GCHandle.Alloc(Data, GCHandleType.Pinned);
+            GCHandle bufferHandle = GCHandle.Alloc(buffer, GCHandleType.Pinned);
+            GCHandle dataHandle = GCHandle.Alloc(Data, GCHandleType.Pinned);
             try
             {
-                if (ZLibUncompress(handle.AddrOfPinnedObject(), ref length, handle2.AddrOfPinnedObject(), new CULong((uint)Data.Length)) != 0
+                if (ZLibUncompress(bufferHandle.AddrOfPinnedObject(), ref length, dataHandle.AddrOfPinnedObject(), new CULong((uint)Data.Length)) != 0
                     || length.Value != (uint)UncompressedSize)
                 {
                     throw new PakException("Resource data is corrupt or its stored size is wrong");
@@ -136,8 +136,8 @@ namespace PainkillerPak
             }
             finally
             {
-                handle2.Free();
-                handle.Free();
+                dataHandle.Free();
+                bufferHandle.Free();
             }
             return buffer;
         }
@@ -149,16 +149,16 @@ namespace PainkillerPak
             int size = (int)Math.Ceiling(((double)Data.Length) * 1.01) + 12;
             byte[] buffer = new byte[size];
             CULong length = new CULong((uint)size);
-            GCHandle handle = GCHandle.Alloc(buffer, GCHandleType.Pinned);
-            GCHandle handle2 = GCHandle.Alloc(Data, GCHandleType.Pinned);
+            GCHandle bufferHandle = GCHandle.Alloc(buffer, GCHandleType.Pinned);
+            GCHandle dataHandle = GCHandle.Alloc(Data, GCHandleType.Pinned);
             try
             {
-                ZLibCompress(handle.AddrOfPinnedObject(), ref length, handle2.AddrOfPinnedObject(), new CULong((uint)Data.Length));
+                ZLibCompress(bufferHandle.AddrOfPinnedObject(), ref length, dataHandle.AddrOfPinnedObject(), new CULong((uint)Data.Length));
             }
             finally
             {
-                handle2.Free();
-                handle.Free();
+                dataHandle.Free();
+                bufferHandle.Free();
             }
             size = (int)length.Value;
             result = new byte[size];
