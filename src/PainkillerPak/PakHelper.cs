@@ -77,7 +77,7 @@ namespace PainkillerPak
 
             int offset = 0;
             int column = ResourceName.Length % 16;
-            int row = (int)ResourceName.Length / 16;
+            int row = ResourceName.Length / 16;
             int key = (ResourceName.Length * 2) + codeTable[row, column] + ResourceIndex + 2;
             int keyByte;
             for (int index = 0; index < ResourceName.Length; index++)
@@ -103,7 +103,7 @@ namespace PainkillerPak
 
             int offset = 0;
             int column = ResourceName.Length % 16;
-            int row = (int)ResourceName.Length / 16;
+            int row = ResourceName.Length / 16;
             int key = (ResourceName.Length * 2) + codeTable[row, column] + ResourceIndex + 2;
             int keyByte;
             for (int index = 0; index < ResourceName.Length; index++)

@@ -140,8 +140,7 @@ namespace PainkillerPak
         /// <param name="Filename">Path to Pak</param>
         public static Pakfile Create(string Filename)
         {
-            Pakfile temp = new Pakfile(Filename);
-            return temp;
+            return new Pakfile(Filename);
         }
 
         /// <summary>
